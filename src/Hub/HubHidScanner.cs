@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Extensions.Logging;
+
+
+namespace Com.Lego.Flipper.Windows.Hub
+{
+    class HubHidScanner : IHubBusScanner
+    {
+        private readonly ILogger _logger;
+
+        public HubHidScanner(ILoggerFactory loggerFactory)
+        {
+            _logger = loggerFactory.CreateLogger<HubUsbScanner>();
+        }
+
+        public string ConnectionType => "usb-hid";
+
+        public IEnumerable<HubDeviceInfo> GetDevices()
+        {
+            return Util.UsbDeviceInfo.GetUsbDevices("{745a17a0-74d3-11d0-b6fe-00a0c90f57da}")
+                .Where(c => c.VID == "f055" || c.VID == "0694")
+                .Select(c => new {c, id = GetId(c.PnpDeviceID)})
+                .Select(a => new HubDeviceInfo
+                {
+                    id = a.c.VID + ":" + a.c.PID,
+                    name = a.id,
+                    connection = ConnectionType,
+                    available = true,
+                    type = "ev3",
+                    rssi = 100
+                });
+        }
+
+        private static string GetId(string pnpDeviceID)
+        {
+            // GetId("USB\\VID_0694&PID_0006\\5&44D2EA&0&5");
+            return pnpDeviceID.Split('\\').Last().Replace("&", "");
+        }
+
+        public void StartScan()
+        {
+            // nothing to do here - devices are polled
+        }
+
+        public void StopScan()
+        {
+            // nothing to do here - devices are polled
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using System.IO;
+using System.Reflection;
+using Newtonsoft.Json;
+
+namespace Com.Lego.Flipper.Windows.Util
+{
+    public class DefaultEmbeddedResourceProvider : IEmbeddedResourceProvider
+    {
+        public Stream Get(string path)
+        {
+            // Slashes become dots to match manifest names, e.g. "a/b.json" becomes
+            // "Com.Lego.Flipper.Windows.a.b.json".
+            var entryName = "Com.Lego.Flipper.Windows." + path.Replace("/", ".");
+            var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(entryName);
+            return stream;
+        }
+
+        public T GetFromJson<T>(string path)
+        {
+            // Get returns null for an unknown name, and StreamReader then throws.
+            var readToEnd = new StreamReader(Get(path)).ReadToEnd();
+
+            return JsonConvert.DeserializeObject<T>(readToEnd);
+        }
+    }
+}
