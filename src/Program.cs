@@ -128,7 +128,7 @@ namespace Com.Lego.Flipper.Windows
                         b.AllowAnyOrigin().AllowAnyMethod().AllowAnyHeader();
                     });
                 });
-                services.AddMvc();
+                services.AddMvc(o => o.EnableEndpointRouting = false);
 
                 // Common services
                 services.AddSingleton<IJsonHelper, DefaultJsonHelper>();

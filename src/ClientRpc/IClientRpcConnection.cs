@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Com.Lego.Flipper.Windows.Configuration;
 using Microsoft.Extensions.Options;
 using System.Collections.Immutable;
-using Nanoid;
+using NanoidDotNet;
 
 namespace Com.Lego.Flipper.Windows.ClientRpc
 {

@@ -5,11 +5,8 @@ using System.Threading.Tasks;
 using HidSharp;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
-using Com.Lego.Flipper.Windows.Exceptions;
 using Microsoft.Extensions.Options;
 using Com.Lego.Flipper.Windows.Util;
-using Com.Lego.Flipper.Windows.ServiceBroker;
-using Com.Lego.Flipper.Windows.Windows;
 
 namespace Com.Lego.Flipper.Windows.Hub
 {

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Com.Lego.Flipper.Windows.Exceptions;
 using Com.Lego.Flipper.Windows.Content.Providers;
 using Microsoft.Extensions.FileProviders;
 

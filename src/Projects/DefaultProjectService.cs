@@ -8,7 +8,7 @@ using Com.Lego.Flipper.Windows.Util;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
-using Nanoid;
+using NanoidDotNet;
 
 namespace Com.Lego.Flipper.Windows.Projects
 {
@@ -486,7 +486,7 @@ namespace Com.Lego.Flipper.Windows.Projects
             String projId;
             do
             {
-                projId = Nanoid.Nanoid.Generate(alphabet: "_-0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ", size: 12);
+                projId = Nanoid.Generate(alphabet: "_-0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ", size: 12);
             } while (_projects.ContainsKey(projId));
             return projId;
         }

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using Com.Lego.Flipper.Windows.Api;
 using Microsoft.Extensions.Options;
 using System.Linq;
-using Com.Lego.Flipper.Windows.Storage;
 using Serilog.Sinks.File;
 using Serilog;
 using Microsoft.Extensions.Logging;

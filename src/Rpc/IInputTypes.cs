@@ -55,4 +55,12 @@ namespace Com.Lego.Flipper.Windows.Rpc
         IJsonRpcPacket Deserialize(string reqJson);
         string Serialize(IJsonRpcPacket pkg);
     }
+
+    public interface IFlipperJsonRpcPacketSerializer : IJsonRpcPacketSerializer
+    {
+    }
+
+    public interface IJsonRpcMicroPacketSerializer : IJsonRpcPacketSerializer
+    {
+    }
 }

@@ -109,7 +109,7 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
                     // configuration load or the broadcast.
                     Task.Run(async () =>
                     {
-                        var config = await _configurationService.GetGeneralConfiguration(healthy: true);
+                        var config = await _configurationService.GetGeneralConfiguration(forceRefresh: true);
                         // The config goes through IJsonHelper and is then parsed back into a
                         // JObject, because BroadcastAsync takes a JSON token.
                         var payload = JObject.Parse(_jsonHelper.Serialize(config, true, true));

@@ -144,11 +144,11 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
                 }
                 else if (key == menuText.Debug.ForceReload)
                 {
-                    _mainWindow.Reload(reloadContent: true);
+                    _mainWindow.Reload(force: true);
                 }
                 else if (key == menuText.Debug.Reload)
                 {
-                    _mainWindow.Reload(reloadContent: true);
+                    _mainWindow.Reload(force: true);
                 }
             }
         }
