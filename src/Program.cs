@@ -192,6 +192,8 @@ namespace Com.Lego.Flipper.Windows
                 // Requests for "/x" are served from the prepacked resource "app/renderer/x".
                 provider = new RewritePathWebContentProvider(provider, p => "app/renderer" + p);
                 var user_app_content = serviceProvider.GetService<IPathHelper>().ContentPath;
+                // PhysicalFileProvider needs its folder, which the content copy may not have made yet.
+                Directory.CreateDirectory(user_app_content);
                 var userProvider = new FlipperContentWebContentProvider(Options.Create(new FlipperContentWebContentProvider.Options()
                 {
                     DefaultLanguage = _appCfg.DefaultLanguage,
