@@ -194,11 +194,14 @@ namespace Com.Lego.Flipper.Windows
             {
                 
             };
-            // Any stop, including one from StopScanning, starts the watcher again at once, so
-            // scanning keeps going after a stop.
+            // A stop while scanning is still wanted starts the watcher again; after StopScanning
+            // it stays stopped.
             this._watcher.Stopped += (s, e) =>
             {
-                this._watcher.Start();
+                if (this._isScanning)
+                {
+                    this._watcher.Start();
+                }
             };
 
             this._watcher.Start(); 

@@ -371,6 +371,12 @@ namespace Com.Lego.Flipper.Windows
                 RunAsBrowserProcess(argv);
                 return;
             }
+            // The Bluetooth test window runs on its own, without Chromium or the web server.
+            if (argv.Contains("--bttest"))
+            {
+                new Application().Run(new BtTestWindow());
+                return;
+            }
             // The second instance exits here, before logging, Chromium or the web server are set
             // up.
             if (IsOtherInstanceRunning(appCfg))
