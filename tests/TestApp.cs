@@ -44,6 +44,7 @@ namespace Com.Lego.Flipper.Windows.Tests
         public string Root { get; }
         public AppConfiguration AppCfg { get; }
         public TestMainWindow MainWindow { get; } = new TestMainWindow { MenuItems = new List<IUIMenuItem>() };
+        public ScriptedHttpHelper Http { get; } = new ScriptedHttpHelper();
         public IHost Host { get; }
         public TestServer Server => Host.GetTestServer();
         public IServiceProvider Services => Host.Services;
@@ -69,7 +70,7 @@ namespace Com.Lego.Flipper.Windows.Tests
                     services.AddSingleton(versions);
                     services.AddSingleton<IMainWindow>(MainWindow);
                     ConfigureServices(services, isEv3);
-                    services.AddSingleton<IHttpHelper>(new FailingHttpHelper());
+                    services.AddSingleton<IHttpHelper>(Http);
                     overrides?.Invoke(services);
                 })
                 .Configure(Configure)).Start();
@@ -171,9 +172,40 @@ namespace Com.Lego.Flipper.Windows.Tests
         public void Reload(bool force) => Reloads.Add(force);
     }
 
-    internal sealed class FailingHttpHelper : IHttpHelper
+    /// <summary>Answers downloads through Answer, which throws (offline) until a test sets it.</summary>
+    internal sealed class ScriptedHttpHelper : IHttpHelper
     {
-        public Task<string> DownloadFile(string url, int timeoutSec) => throw new System.Net.Http.HttpRequestException("offline: " + url);
+        public Func<string, string> Answer = url => throw new System.Net.Http.HttpRequestException("offline: " + url);
+        public List<string> Urls = new List<string>();
+
+        public Task<string> DownloadFile(string url, int timeoutSec)
+        {
+            lock (Urls)
+                Urls.Add(url);
+            return Task.FromResult(Answer(url));
+        }
+    }
+
+    /// <summary>
+    /// kernel32 is not on Linux, and AppMode asks its GetCurrentPackageFullName whether the
+    /// program runs packaged. A one-function stand-in, built here with the C compiler, answers
+    /// "no package" (15700), so AppMode.Platform is "win10i" as for an unpackaged Windows start.
+    /// </summary>
+    internal static class Kernel32StandIn
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Install()
+        {
+            if (OperatingSystem.IsWindows())
+                return;
+            var dir = Directory.CreateTempSubdirectory("kernel32").FullName;
+            var source = Path.Combine(dir, "kernel32.c");
+            var library = Path.Combine(dir, "libkernel32.so");
+            File.WriteAllText(source, "int GetCurrentPackageFullName(int *length, void *name) { return 15700; }\n");
+            System.Diagnostics.Process.Start("cc", new[] { "-shared", "-fPIC", "-o", library, source }).WaitForExit();
+            System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(typeof(AppMode).Assembly,
+                (name, assembly, path) => name == "kernel32.dll" ? System.Runtime.InteropServices.NativeLibrary.Load(library) : IntPtr.Zero);
+        }
     }
 
     /// <summary>

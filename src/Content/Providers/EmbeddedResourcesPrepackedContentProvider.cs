@@ -28,7 +28,7 @@ public class EmbeddedResourcesPrepackedContentProvider: IWebContentProvider, IFi
                 _dirs.Add(rle.Dir, new List<EntryWrapper>());
             }
             var e = new EntryWrapper(rle, GetStream);
-            _files.Add(e.PhysicalPath, e);
+            _files.Add(rle.Dir + rle.Name, e);
             _dirs[rle.Dir].Add(e);
         }
     }
@@ -110,13 +110,9 @@ public class EmbeddedResourcesPrepackedContentProvider: IWebContentProvider, IFi
 
         public long Length => _entry.Size;
 
-        public string PhysicalPath 
-        {
-            get
-            {
-                return _entry.Dir + _entry.Name;
-            }
-        }
+        // An embedded resource has no file on disk; a path here would make the static-file
+        // middleware send a file of that name from the working folder.
+        public string PhysicalPath => null;
 
         public string Name 
         {
