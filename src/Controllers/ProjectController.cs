@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using System;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.Extensions.Logging;
@@ -79,6 +80,8 @@ namespace Com.Lego.Flipper.Windows.Controllers
             else // default fallthrough
             {
                 this.Response.ContentType = "application/octet-stream";
+                // ZipArchive writes the zip into the response synchronously.
+                this.HttpContext.Features.Get<IHttpBodyControlFeature>().AllowSynchronousIO = true;
                 await _projectHandler.GetProjectAsync(key, this.Response.Body);
                 return new EmptyResult();
             }
