@@ -302,6 +302,13 @@ namespace Com.Lego.Flipper.Windows.Tests
                 return _received.Any(m => (string)m["method"] == method);
         }
 
-        public Task CloseAsync() => _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+        /// <summary>Drops every message received so far.</summary>
+        public void Forget()
+        {
+            lock (_received)
+                _received.Clear();
+        }
+
+        public Task CloseAsync() => _ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
     }
 }

@@ -16,7 +16,7 @@ namespace Com.Lego.Flipper.Windows.Hub
         private readonly ILogger _logger;
         private readonly IEnumerable<IHubBusScanner> _scanners;
         private readonly IJsonHelper _jsonHelper;
-        private readonly ConcurrentBag<IHubBusScanner> _activeScanners = new ConcurrentBag<IHubBusScanner>();
+        private readonly ConcurrentDictionary<IHubBusScanner, byte> _activeScanners = new ConcurrentDictionary<IHubBusScanner, byte>();
         private readonly IObserverableHelper<IHubScannerServiceObserver> _observers;
         private List<HubDeviceInfo> _lastDiscoveredDevices = new List<HubDeviceInfo>();
         private bool _isPaused;
@@ -100,7 +100,7 @@ namespace Com.Lego.Flipper.Windows.Hub
                 EnableBusses(HubBusType.USB);
             }
 
-            foreach (var scanner in _activeScanners)
+            foreach (var scanner in _activeScanners.Keys)
             {
                 devices.AddRange(scanner.GetDevices());
             }
@@ -144,12 +144,12 @@ namespace Com.Lego.Flipper.Windows.Hub
         {
             _logger.LogInformation($"Enabling scan on {busses}");
 
-            var current = _activeScanners.ToList();
+            var current = _activeScanners.Keys.ToList();
 
             foreach (var scanner in GetScannersForBusses(busses).Except(current).ToList())
             {
                 _logger.LogInformation("Starting scanner " + scanner.ConnectionType);
-                _activeScanners.Add(scanner);
+                _activeScanners.TryAdd(scanner, 0);
                 scanner.StartScan();
             }
         }
@@ -158,13 +158,13 @@ namespace Com.Lego.Flipper.Windows.Hub
         {
             _logger.LogInformation($"Disabling scan on {busses}");
 
-            var current = _activeScanners.ToList();
+            var current = _activeScanners.Keys.ToList();
 
             foreach (var scanner in current.ToList().Intersect(GetScannersForBusses(busses)).ToList())
             {
                 _logger.LogInformation("Stopping scanner " + scanner.ConnectionType);
                 scanner.StopScan();
-                _activeScanners.TryTake(out var _);
+                _activeScanners.TryRemove(scanner, out var _);
             }
         }
     }
