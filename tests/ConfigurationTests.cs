@@ -46,6 +46,11 @@ namespace Com.Lego.Flipper.Windows.Tests
             var fromCopy = await config.GetGeneralConfiguration(forceRefresh: true);
             Assert.Equal(1, fromCopy.Configuration.Appspecifics.Killswitch);
 
+            await using var server = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder().Build();
+            server.Urls.Add("http://127.0.0.1:0");
+            await server.StartAsync();
+            await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => new Util.DefaultHttpHelper().DownloadFile(server.Urls.First() + "/missing", 10));
+
             File.Delete(stored);
             var builtIn = await config.GetGeneralConfiguration(forceRefresh: true);
             Assert.Equal(0, builtIn.Configuration.Appspecifics.Killswitch);
@@ -61,14 +66,14 @@ namespace Com.Lego.Flipper.Windows.Tests
 
             await rpc.ResultAsync("/settings/save", new { settings = new JObject { ["ui.intro"] = new JObject { ["value"] = 3 } } });
             Assert.Equal(3, (int)(await rpc.NotificationAsync("/configuration/changed"))["params"][0]["userSettings"]["ui.intro"]["value"]);
-            var file = JObject.Parse(File.ReadAllText(Path.Combine(app.UserDataPath, "settings.json")));
-            Assert.Equal(3, (int)file["ui.intro"]);
+            var path = Path.Combine(app.UserDataPath, "settings.json");
+            Assert.Equal(3, (int)JObject.Parse(File.ReadAllText(path))["ui.intro"]);
             Assert.False(other.HasReceived("/configuration/changed"));
 
             await rpc.ResultAsync("/settings/save", new { settings = new JObject { ["ui.language"] = new JObject { ["value"] = "de-DE" } } });
             var changed = await other.NotificationAsync("/configuration/changed");
             Assert.Equal("de-DE", (string)changed["params"][0]["currentlanguage"]);
-            Assert.Equal("de-DE", (string)JObject.Parse(File.ReadAllText(Path.Combine(app.UserDataPath, "settings.json")))["ui.language"]);
+            Assert.Equal("de-DE", (string)JObject.Parse(File.ReadAllText(path))["ui.language"]);
         }
 
         [Fact]

@@ -58,6 +58,8 @@ namespace Com.Lego.Flipper.Windows.Tests
             await remote.StartAsync();
             await rpc.ResultAsync("/content/downloadresource", new { tmpId = "t1", localPath = "lesson/c.txt", remoteUrl = remote.Urls.First() + "/files/c" });
             Assert.Equal("remote c", File.ReadAllText(InContent("tmp", "t1", "lesson", "c.txt")));
+            var missing = await rpc.CallAsync("/content/downloadresource", new { tmpId = "t1", localPath = "lesson/m.txt", remoteUrl = remote.Urls.First() + "/missing" });
+            Assert.Contains("404", (string)missing["error"]["message"]);
 
             await rpc.ResultAsync("/content/confirmdownloadresource", new { tmpId = "t1" });
             Assert.Equal("{}", File.ReadAllText(InContent("lesson", "a.json")));
@@ -86,6 +88,16 @@ namespace Com.Lego.Flipper.Windows.Tests
             Assert.NotNull(tmp["error"]);
             Assert.False(File.Exists(Path.Combine(app.Root, "x")));
             Assert.False(File.Exists(Path.Combine(app.Root, "y")));
+        }
+
+        [Fact]
+        public async Task OpenLinkRefusesWhatIsNotAWebLink()
+        {
+            using var app = new TestApp();
+            var rpc = await app.ConnectAsync();
+
+            var program = await rpc.CallAsync("/content/openlink", new { link = "/bin/true" });
+            Assert.Equal("Not a web link: /bin/true (Parameter 'link')", (string)program["error"]["message"]);
         }
 
         [Fact]

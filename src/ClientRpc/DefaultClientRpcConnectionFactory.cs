@@ -39,6 +39,8 @@ namespace Com.Lego.Flipper.Windows.ClientRpc
             private readonly IClientRpcRequestHandler _requestHandler;
             private readonly IJsonRpcPacketFactory _packetFactory;
             private readonly WebSocket _socket;
+            // A WebSocket takes one send at a time; responses and broadcasts come from many tasks.
+            private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 
             public Connection(ILoggerFactory loggerFactory, IClientRpcRequestHandler requestHandler, IJsonRpcPacketFactory packetFactory, IJsonRpcPacketSerializer rpcSerializer, IJsonRpcPacketInspector packetInspector, WebSocket socket)
             {
@@ -97,17 +99,25 @@ namespace Com.Lego.Flipper.Windows.ClientRpc
                     var json = Encoding.UTF8.GetString(buffer, 0, count);
                     var req = _rpcSerializer.Deserialize(json);
                     _packetInspector.InspectRx(req);
-                    _requestHandler.HandleRequestAsync(this, req);
+                    _requestHandler.HandleRequestAsync(this, req).ContinueWith(t => _logger.LogWarning(t.Exception, "RPC request failed: " + req.Method), TaskContinuationOptions.OnlyOnFaulted);
                 }
             }
 
-            private Task SendAsync(string reqStr)
+            private async Task SendAsync(string reqStr)
             {
-                if (_socket.State != WebSocketState.Open)
-                    return Task.CompletedTask;
+                await _sendLock.WaitAsync();
+                try
+                {
+                    if (_socket.State != WebSocketState.Open)
+                        return;
 
-                var dataToSend = new ArraySegment<byte>(Encoding.UTF8.GetBytes(reqStr));
-                return _socket.SendAsync(dataToSend, WebSocketMessageType.Text, true, CancellationToken.None);
+                    var dataToSend = new ArraySegment<byte>(Encoding.UTF8.GetBytes(reqStr));
+                    await _socket.SendAsync(dataToSend, WebSocketMessageType.Text, true, CancellationToken.None);
+                }
+                finally
+                {
+                    _sendLock.Release();
+                }
             }
 
             private Task SendAsync(IJsonRpcPacket pkg)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -71,14 +72,25 @@ class DefaultContentService : IContentService
         var key = tmpId + "#" + remoteUrl;
         _activeDownloads[key] = cancellationTokenSource;
 
-        Directory.CreateDirectory(Path.GetDirectoryName(dest));
-        using (var sw = new BufferedStream(File.Open(dest, FileMode.Create)))
+        try
         {
-            var response = await _httpClient.GetAsync(remoteUrl, cancellationTokenSource.Token);
-            await response.Content.CopyToAsync(sw);
+            Directory.CreateDirectory(Path.GetDirectoryName(dest));
+            using (var sw = new BufferedStream(File.Open(dest, FileMode.Create)))
+            using (var response = await _httpClient.GetAsync(remoteUrl, cancellationTokenSource.Token))
+            {
+                // An error answer fails the download, so its body never becomes the resource.
+                response.EnsureSuccessStatusCode();
+                await response.Content.CopyToAsync(sw);
+            }
         }
-
-        _activeDownloads.TryRemove(key, out _);
+        finally
+        {
+            // A cancelled download was already taken out, and its source belongs to the canceller.
+            if (_activeDownloads.TryRemove(new KeyValuePair<string, CancellationTokenSource>(key, cancellationTokenSource)))
+            {
+                cancellationTokenSource.Dispose();
+            }
+        }
     }
 
     public Task CancelDownloadResource(string tmpId)
@@ -197,6 +209,11 @@ class DefaultContentService : IContentService
     public Task OpenExternalLink(string link)
     {
         _logger.LogInformation("Opening link " + link);
+        // Only web links are opened: the shell would run a local program or file just the same.
+        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+        {
+            throw new ArgumentException("Not a web link: " + link, nameof(link));
+        }
 
         (new Process()
         {

@@ -512,8 +512,10 @@ namespace Com.Lego.Flipper.Windows.Rpc
 
         public void InspectRx(IJsonRpcPacket packet)
         {
-            // A filtered message gives null here, so the line still logs with just the prefix.
-            _logger.LogDebug("Rx RPC: " + FormatPacket(packet));
+            // A filtered message gives null here and is not logged.
+            var info = FormatPacket(packet);
+            if (info != null)
+                _logger.LogDebug("Rx RPC: " + info);
         }
 
         public void InspectTx(IJsonRpcPacket packet)

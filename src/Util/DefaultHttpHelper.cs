@@ -13,11 +13,11 @@ namespace Com.Lego.Flipper.Windows.Util
             var task = Task.Run(async () =>
             {
                 var response = await _httpClient.GetAsync(url);
-                return await response.Content.ReadAsStringAsync();
+                return await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
             });
 
-            // On timeout only the wait is abandoned; the request keeps running. HTTP errors
-            // surface from the returned task.
+            // On timeout only the wait is abandoned; the request keeps running. HTTP errors, an
+            // error status among them, surface from the returned task.
             if (Task.WaitAny(new[] { task }, TimeSpan.FromSeconds(timeoutSec)) < 0)
             {
                 throw new TimeoutException();

@@ -134,7 +134,9 @@ class EmbeddedZipWebContentProvider : IWebContentProvider, IFileProvider
 
         public long Length => Entry.Length;
 
-        public string PhysicalPath => Entry.FullName;
+        // A zip entry has no file on disk; a path here would make the static-file middleware send
+        // a file of that name from the working folder.
+        public string PhysicalPath => null;
 
         public string Name => Entry.Name;
 
