@@ -78,12 +78,15 @@ namespace Com.Lego.Flipper.Windows
             get
             {
                 // The async lambda becomes an async void Action, so an exception thrown while
-                // connecting is not seen by the caller. With no device selected, DoConnect fails
-                // on device.Id.
+                // connecting is not seen by the caller and ends the program. With no device
+                // selected there is nothing to connect to.
                 return new BaseCommand(
                     async obj =>
                     {
-                        await this.DoConnect(SelectedDevice);
+                        if (SelectedDevice != null)
+                        {
+                            await this.DoConnect(SelectedDevice);
+                        }
                     }, obj => { return true; });
             }
         }
@@ -244,7 +247,7 @@ namespace Com.Lego.Flipper.Windows
         async Task DoConnect(BtDevice device)
         {
             // The result is not used further on. Pairing below goes through DevInfo.
-            var bluetoothDevice = await BluetoothDevice.FromIdAsync(device.Id);
+            using var bluetoothDevice = await BluetoothDevice.FromIdAsync(device.Id);
 
             // Device pairing
             var devicePairingKinds = DevicePairingKinds.ConfirmOnly;

@@ -20,9 +20,14 @@ namespace Com.Lego.Flipper.Windows.Tests
         {
             private readonly SlimQueue<byte[]> _incoming = new SlimQueue<byte[]>();
             public bool Accepts = true;
+            public int ConnectMs;
             public List<byte[]> Sent = new List<byte[]>();
             public bool IsDisconnected { get; private set; }
-            public Task<bool> ConnectAsync() => Task.FromResult(Accepts);
+            public async Task<bool> ConnectAsync()
+            {
+                await Task.Delay(ConnectMs);
+                return Accepts;
+            }
             public void Disconnect() => IsDisconnected = true;
             public Task<byte[]> RecvAsync(TimeSpan timeout) => _incoming.DequeueAsync(timeout);
             public void Receive(byte[] data) => _incoming.Enqueue(data);
@@ -163,7 +168,7 @@ namespace Com.Lego.Flipper.Windows.Tests
             var bt = new TestScanner("bluetooth-classic", "b1");
             var (app, factory) = App(false, usb, bt);
             using var _ = app;
-            factory.Hubs["u1"] = new TestHub();
+            factory.Hubs["u1"] = new TestHub { ConnectMs = 3000 };
             var rpc = await app.ConnectAsync();
             string[] Ids(JObject n) => n["params"][0].Select(d => (string)d["id"]).ToArray();
 
@@ -179,8 +184,11 @@ namespace Com.Lego.Flipper.Windows.Tests
             Assert.Equal(new[] { "u1", "u2" }, Ids(await rpc.NotificationAsync("/hub/availabledevices", 3000)));
             Assert.Equal(btPolls, bt.Polls);
 
-            await rpc.ResultAsync("/hub/connect", new { id = "u1", name = "hub u1", type = "flipper", connection = "usb" });
+            var connect = rpc.ResultAsync("/hub/connect", new { id = "u1", name = "hub u1", type = "flipper", connection = "usb" });
             await Task.Delay(200);
+            var usbPolls = usb.Polls;
+            await connect;
+            Assert.Equal(usbPolls, usb.Polls);
             rpc.Forget();
             await Task.Delay(2500);
             Assert.False(rpc.HasReceived("/hub/availabledevices"));
@@ -248,6 +256,11 @@ namespace Com.Lego.Flipper.Windows.Tests
             flipper.Push(Encoding.UTF8.GetBytes("d\r"), 0, 2);
             Assert.Equal(new[] { "cd\r" }, flipper.GetPackets().Select(Encoding.UTF8.GetString));
             Assert.Empty(flipper.GetPackets());
+            var packets = 0;
+            var pusher = Task.Run(() => { for (var i = 0; i < 200000; i++) flipper.Push(new byte[] { 120, 13 }, 0, 2); });
+            while (!pusher.IsCompleted)
+                packets += flipper.GetPackets().Count();
+            Assert.Equal(200000, packets + flipper.GetPackets().Count());
 
             var ev3 = new Ev3HubStreamPacketizer();
             ev3.Push(new byte[] { 3, 0, 1, 2 }, 0, 4);

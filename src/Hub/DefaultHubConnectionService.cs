@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Com.Lego.Flipper.Windows.Util;
 using Microsoft.Extensions.Logging;
@@ -23,6 +24,8 @@ namespace Com.Lego.Flipper.Windows.Hub
           new ConcurrentDictionary<string, HubActiveConnection> ();
 
     private readonly StateHelper<State> _state;
+    // Connect attempts under way; scanning stays paused while there is one.
+    private int _connecting;
 
     private enum State
     {
@@ -49,7 +52,7 @@ namespace Com.Lego.Flipper.Windows.Hub
     public void Start ()
     {
       // Once a second, drops connections that report disconnected, notifies observers, then pauses
-      // scanning only if a connection remains. The loop has no exit condition.
+      // scanning only if a connection remains or one is being made. The loop has no exit condition.
       var thx = Task.Run ( async () => {
         while (true)
         {
@@ -60,7 +63,7 @@ namespace Com.Lego.Flipper.Windows.Hub
             _observers?.Notify (o => o.OnDeviceDisconnectedAsync (c.Info));
           }
 
-          _scannerService.IsPaused = _activeConnections.Any ();
+          _scannerService.IsPaused = _activeConnections.Any () || _connecting > 0;
           await Task.Delay (1000);
         }
       }).ConfigureAwait (false);
@@ -82,7 +85,10 @@ namespace Com.Lego.Flipper.Windows.Hub
       var conn = _connectionFactory.CreateConnection (deviceInfo);
 
       var activeConnection = new HubActiveConnection (_logger, deviceInfo, conn, HandleMessageFromHub) ;
-      if (await activeConnection.ConnectAsync (TimeSpan.FromSeconds (15)))
+      Interlocked.Increment (ref _connecting);
+      var connected = await activeConnection.ConnectAsync (TimeSpan.FromSeconds (15));
+      Interlocked.Decrement (ref _connecting);
+      if (connected)
       {
         // A connection that succeeded while another was already registered is closed and reported
         // as a failed connect, so at most one stays active.

@@ -14,10 +14,14 @@ namespace Com.Lego.Flipper.Windows.Hub
     class FlipperHubStreamPacketizer : IHubStreamPacketizer
     {
         private StringBuilder _data = new StringBuilder();
+        // _data is replaced on every GetPackets, so the lock is an object of its own.
+        private readonly object _lock = new object();
+        // Keeps the bytes of a character that a push splits until the next push completes it.
+        private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
 
         public IEnumerable<byte[]> GetPackets()
         {
-            lock (_data)
+            lock (_lock)
             {
                 var re = new Regex("(?<=\r|\u0004)");
 
@@ -35,9 +39,10 @@ namespace Com.Lego.Flipper.Windows.Hub
 
         public void Push(byte[] buffer, int offset, int len)
         {
-            lock (_data)
+            lock (_lock)
             {
-                _data.Append(Encoding.UTF8.GetString(buffer, offset, len));
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(len)];
+                _data.Append(chars, 0, _decoder.GetChars(buffer, offset, len, chars, 0));
             }
         }
     }

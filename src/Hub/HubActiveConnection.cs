@@ -38,7 +38,9 @@ namespace Com.Lego.Flipper.Windows.Hub
         {
             try
             {
-                if (await _connection.ConnectAsync())
+                // A connect that has not finished within the timeout counts as failed.
+                var connect = _connection.ConnectAsync();
+                if (await Task.WhenAny(connect, Task.Delay(timeout)) == connect && await connect)
                 {
                     _logger.LogInformation("Connected to " + Info.id);
                     // The receive loop runs without being awaited. It exits when the connection

@@ -118,6 +118,9 @@ namespace Com.Lego.Flipper.Windows.Hub
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error Connecting to BT");
+                // The next attempt makes a socket of its own.
+                _stream?.Dispose();
+                _stream = null;
                 return false;
             }
         }

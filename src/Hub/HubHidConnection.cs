@@ -81,6 +81,7 @@ namespace Com.Lego.Flipper.Windows.Hub
         return;
       }
       IsDisconnected = true;
+      DeviceList.Local.Changed -= HandleDeviceListChanged;
       try
       {
         _stream?.Close();

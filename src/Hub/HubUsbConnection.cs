@@ -98,14 +98,26 @@ namespace Com.Lego.Flipper.Windows.Hub
 
         private void HandleDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            var available = _serialPort.BytesToRead;
-            var data = new byte[available];
-            var read = _serialPort.Read(data, 0, data.Length);
-            _streamPacketizer.Push(data, 0, read);
-
-            foreach (var packet in _streamPacketizer.GetPackets())
+            // The event's own port: Disconnect may clear _serialPort on another thread meanwhile.
+            var port = (SerialPort) sender;
+            try
             {
-                _recvQueue.Enqueue(packet);
+                var available = port.BytesToRead;
+                var data = new byte[available];
+                var read = port.Read(data, 0, data.Length);
+                _streamPacketizer.Push(data, 0, read);
+
+                foreach (var packet in _streamPacketizer.GetPackets())
+                {
+                    _recvQueue.Enqueue(packet);
+                }
+            }
+            catch (Exception ex)
+            {
+                // A port closed by Disconnect while this event ran; an exception here would end the
+                // process.
+                _logger.LogError(ex, "Error receiving message through USB");
+                Disconnect();
             }
         }
     }
