@@ -200,8 +200,8 @@ namespace Com.Lego.Flipper.Windows
             
             bool IKeyboardHandler.OnPreKeyEvent(IWebBrowser chromiumWebBrowser, IBrowser browser, KeyType type, int windowsKeyCode, int nativeKeyCode, CefEventFlags modifiers, bool isSystemKey, ref bool isKeyboardShortcut)
             {
-                // ctrl+V
-                if (windowsKeyCode == 86 && modifiers == CefEventFlags.ControlDown) {
+                // ctrl+V, on key down only: the key up would paste a second time
+                if (type == KeyType.RawKeyDown && windowsKeyCode == 86 && modifiers == CefEventFlags.ControlDown) {
                     this._owner._theBrowser.Paste();
                     return true;
                 }

@@ -56,10 +56,19 @@ namespace Com.Lego.Flipper.Windows
             {
                 // Set up minimal window with error message
                 var errorWindow = new ErrorWindow() { Message = ex.Message, Details = ex.StackTrace};
-                // A fresh Application is created here because Bootstrap may have failed before its
-                // own Application ever ran; Run blocks until the error window closes.
-                var app = new Application();
-                app.Run(errorWindow);
+                // A fresh Application is created here when Bootstrap failed before its own
+                // Application existed; Run blocks until the error window closes. A second
+                // Application in the AppDomain throws, so after Bootstrap made one the window is
+                // shown as a dialog instead.
+                if (Application.Current != null)
+                {
+                    errorWindow.ShowDialog();
+                }
+                else
+                {
+                    var app = new Application();
+                    app.Run(errorWindow);
+                }
                 // Try to log the exception (maybe logging has not yet been
                 // initialized).
                 Log.Logger?.Error(ex, "Failed to start");
@@ -503,7 +512,13 @@ namespace Com.Lego.Flipper.Windows
                 catch (Exception ex)
                 {
                     host.Services.GetService<ILogger<Program>>().LogError(ex, "Failed to initialize", new object[0]);
-                    
+                    // Without the real page the window would stay on the splash page: the error is
+                    // shown, as for a failed start, and the program ends.
+                    mainWindow.Dispatcher.Invoke(() =>
+                    {
+                        new ErrorWindow() { Message = ex.Message, Details = ex.StackTrace, Owner = mainWindow }.ShowDialog();
+                        mainWindow.Close();
+                    });
                 }
             });
 

@@ -74,6 +74,13 @@ namespace Com.Lego.Flipper.Windows.Tests
             var changed = await other.NotificationAsync("/configuration/changed");
             Assert.Equal("de-DE", (string)changed["params"][0]["currentlanguage"]);
             Assert.Equal("de-DE", (string)JObject.Parse(File.ReadAllText(path))["ui.language"]);
+
+            // A settings file that another program holds for a moment is not overwritten.
+            var serializer = app.Get<ISettingsSerializer>();
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Empty(serializer.Load());
+            serializer.Save(new System.Collections.Generic.Dictionary<string, object>());
+            Assert.Equal(3, (int)JObject.Parse(File.ReadAllText(path))["ui.intro"]);
         }
 
         [Fact]

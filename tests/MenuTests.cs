@@ -36,7 +36,7 @@ namespace Com.Lego.Flipper.Windows.Tests
             menu[1].Children[0].Command.Execute(null);
             await Task.Delay(500);
             Assert.Equal(1, app.MainWindow.DebugToolsToggled);
-            Assert.Equal(new[] { true }, app.MainWindow.Reloads);
+            Assert.Equal(new[] { false }, app.MainWindow.Reloads);
         }
     }
 }

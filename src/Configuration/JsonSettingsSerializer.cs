@@ -23,6 +23,9 @@ namespace Com.Lego.Flipper.Windows.Configuration
         private readonly IJsonHelper _jsonHelper;
         
         private readonly Options _opts;
+        // Set when Path exists but could not be read; Save then keeps the file rather than
+        // overwriting the stored settings with what was loaded in their place.
+        private bool _keepFile;
         
         public JsonSettingsSerializer(ILogger<JsonSettingsSerializer> logger, IOptions<Options> options, IJsonHelper jsonHelper)
         {
@@ -51,6 +54,11 @@ namespace Com.Lego.Flipper.Windows.Configuration
                 return ReadLegacySettings();
 
             }
+            catch (IOException e)
+            {
+                _logger.LogWarning(e, "Failed to read " + _opts.Path);
+                _keepFile = File.Exists(_opts.Path);
+            }
             catch (System.Exception e)
             {
                 _logger.LogWarning(e, "Failed to load " + _opts.Path);
@@ -62,6 +70,12 @@ namespace Com.Lego.Flipper.Windows.Configuration
 
         public void Save(Dictionary<string, object> settings)
         {
+            if (_keepFile)
+            {
+                _logger.LogWarning("Not writing " + _opts.Path + ", which could not be read");
+                return;
+            }
+
             try
             {
                 var json = _jsonHelper.Serialize(settings, true, true);

@@ -118,7 +118,11 @@ namespace Com.Lego.Flipper.Windows.I18n
             var langres = _resourceProvider.GetFileInfo($"app/locales/electron.{lang}.json");
             if (langres != null && langres.Exists)
             {
-                var json = new StreamReader(langres.CreateReadStream()).ReadToEnd();
+                string json;
+                using (var reader = new StreamReader(langres.CreateReadStream()))
+                {
+                    json = reader.ReadToEnd();
+                }
                 RecurseJsonFile(dest, Array.Empty<string>(), JObject.Parse(json));
             }
         }

@@ -148,7 +148,7 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
                 }
                 else if (key == menuText.Debug.Reload)
                 {
-                    _mainWindow.Reload(force: true);
+                    _mainWindow.Reload(force: false);
                 }
             }
         }

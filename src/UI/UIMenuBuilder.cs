@@ -143,7 +143,8 @@ namespace Com.Lego.Flipper.Windows.UI
 
 			public void Execute(object parameter)
 			{
-				try { Task.Run(_action); } catch { }
+				// The action runs on the thread pool; a failure there is logged, as no caller sees it.
+				try { Task.Run(_action).ContinueWith(t => Serilog.Log.Error(t.Exception, "Menu action failed"), TaskContinuationOptions.OnlyOnFaulted); } catch { }
 			}
 		}
 	}

@@ -18,7 +18,11 @@ namespace Com.Lego.Flipper.Windows.Util
         public T GetFromJson<T>(string path)
         {
             // Get returns null for an unknown name, and StreamReader then throws.
-            var readToEnd = new StreamReader(Get(path)).ReadToEnd();
+            string readToEnd;
+            using (var reader = new StreamReader(Get(path)))
+            {
+                readToEnd = reader.ReadToEnd();
+            }
 
             return JsonConvert.DeserializeObject<T>(readToEnd);
         }
