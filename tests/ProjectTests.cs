@@ -16,7 +16,7 @@ namespace Com.Lego.Flipper.Windows.Tests
 {
     public class ProjectTests
     {
-        internal static byte[] ProjectZip(string id, string name, string program = "scratch.sb3")
+        internal static byte[] ProjectZip(string id, string name, string program = "scratch.sb3", string folder = null)
         {
             using var ms = new MemoryStream();
             using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
@@ -29,6 +29,11 @@ namespace Com.Lego.Flipper.Windows.Tests
                 Add("manifest.json", JsonConvert.SerializeObject(new { id, name, type = "word-blocks" }));
                 Add("icon.svg", "<svg>" + name + "</svg>");
                 Add(program, "program of " + name);
+                if (folder != null)
+                {
+                    zip.CreateEntry(folder + "/");
+                    Add(folder + "/icon.svg", "nested");
+                }
             }
             return ms.ToArray();
         }
@@ -80,13 +85,18 @@ namespace Com.Lego.Flipper.Windows.Tests
             var fresh = await PostAsync(app, "p4", "ignored", ProjectZip("p4", "Other"), Path.Combine(app.ProjectPath, "Other.llsp"));
             Assert.Equal("{\"path\":null}", await fresh.Content.ReadAsStringAsync());
             Assert.Equal(new[] { "p2", "p3", "p4" }, (await ListAsync(rpc)).Select(p => (string)p["Id"]).OrderBy(x => x));
+
+            var unreadable = new MemoryStream();
+            unreadable.Dispose();
+            var storage = app.Get<IProjectStorage>();
+            Assert.Throws<ObjectDisposedException>(() => storage.Save(storage.GetFileForPath(car), unreadable));
         }
 
         [Fact]
         public async Task ProjectAssetsAndTheWholeProjectAreServed()
         {
             using var app = new TestApp();
-            await PostAsync(app, "p1", "Robot", ProjectZip("p1", "Robot"));
+            await PostAsync(app, "p1", "Robot", ProjectZip("p1", "Robot", folder: "sounds"));
             await PostAsync(app, "p2", "Python", ProjectZip("p2", "Python", "projectbody.json"));
             var http = app.Server.CreateClient();
             var size = new FileInfo(Path.Combine(app.ProjectPath, "Robot.llsp")).Length;
@@ -102,7 +112,7 @@ namespace Com.Lego.Flipper.Windows.Tests
             var whole = await http.GetAsync("/projects/p1");
             Assert.True(whole.IsSuccessStatusCode, whole.ToString());
             using var zip = new ZipArchive(new MemoryStream(await whole.Content.ReadAsByteArrayAsync()));
-            Assert.Equal(new[] { "manifest.json", "icon.svg", "scratch.sb3" }, zip.Entries.Select(e => e.Name));
+            Assert.Equal(new[] { "manifest.json", "icon.svg", "scratch.sb3", "sounds/", "sounds/icon.svg" }, zip.Entries.Select(e => e.FullName));
             using var reader = new StreamReader(zip.GetEntry("manifest.json").Open());
             Assert.Equal(size, (long)JObject.Parse(reader.ReadToEnd())["size"]);
         }
@@ -173,10 +183,13 @@ namespace Com.Lego.Flipper.Windows.Tests
 
             var load = typeof(Program).GetMethod("LoadProjectsFromCommandLine", BindingFlags.NonPublic | BindingFlags.Static);
             load.Invoke(null, new object[] { new[] { "--flag", first, upper, Path.Combine(app.Root, "notes.txt") }, app.Services });
-            Assert.Equal(new[] { "dup" }, (await rpc.ResultAsync("/projects/initialprojects"))[0].Values<string>());
+            Assert.Equal(new[] { "dup", "up" }, (await rpc.ResultAsync("/projects/initialprojects"))[0].Values<string>());
 
             app.Get<IFileDropHandler>().HandleFilesDropped(new[] { second, upper });
-            var opened = (string)Assert.Single((await rpc.NotificationAsync("/projects/opennotification"))["params"][0]);
+            var dropped = (await rpc.NotificationAsync("/projects/opennotification"))["params"][0].Values<string>().ToArray();
+            Assert.Equal(2, dropped.Length);
+            Assert.Equal("up", dropped[1]);
+            var opened = dropped[0];
             Assert.NotEqual("dup", opened);
             Assert.Equal(12, opened.Length);
             var names = (await ListAsync(rpc)).ToDictionary(p => (string)p["Id"], p => (string)p["Name"]);

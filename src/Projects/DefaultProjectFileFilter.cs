@@ -49,13 +49,13 @@ namespace Com.Lego.Flipper.Windows.Projects
         }
         
         /// <summary>
-        /// The match is case-sensitive and exact, so ".LLSP" does not match "llsp"; a path with no
+        /// The match ignores case, as Windows does, so ".LLSP" matches "llsp"; a path with no
         /// extension gives "" and never matches.
         /// </summary>
         public string[] Apply(string[] paths)
         {
             return paths
-                .Where(p => _supportedExtensions.Contains(Path.GetExtension(p)))
+                .Where(p => _supportedExtensions.Contains(Path.GetExtension(p), StringComparer.OrdinalIgnoreCase))
                 .ToArray();
         }
     }

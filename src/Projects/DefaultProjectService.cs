@@ -265,10 +265,11 @@ namespace Com.Lego.Flipper.Windows.Projects
         private void DoSaveProject(ProjectWrapper proj, Stream contentStream)
         {
             _projectStorage.Save(proj.File, contentStream);
-            proj.Meta = LoadMetaDataAsync(proj.File).Result;
+            var meta = LoadMetaDataAsync(proj.File).Result;
             // Throws NullReferenceException when the saved content has unreadable meta data, since
-            // LoadMetaDataAsync then returned null.
-            CopyManifestDataToFile(proj.File, proj.Meta.Manifest);
+            // LoadMetaDataAsync then returned null; the indexed wrapper keeps its meta data.
+            CopyManifestDataToFile(proj.File, meta.Manifest);
+            proj.Meta = meta;
             _projects[proj.File.Id] = proj;
             SaveProjectList();
 
@@ -358,6 +359,7 @@ namespace Com.Lego.Flipper.Windows.Projects
                 if (proj != null && _projects.TryRemove(id, out proj))
                 {
                     _projectStorage.Delete(proj.File);
+                    SaveProjectList();
                 }
             }
         }

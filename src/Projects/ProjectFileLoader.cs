@@ -139,9 +139,8 @@ namespace Com.Lego.Flipper.Windows.Projects
             {
                 await ForEachEntryAsync(projstream, async entry =>
                 {
-                    // Entry.Name drops folder paths, so entries with the same name in different
-                    // folders end up as duplicate names in the output.
-                    var outputEntry = outputzip.CreateEntry(entry.Name, CompressionLevel.Fastest);
+                    // The full name keeps folder paths, and a folder entry stays a folder entry.
+                    var outputEntry = outputzip.CreateEntry(entry.FullName, CompressionLevel.Fastest);
                     // Unlike the loader lookups, this name check is case-sensitive.
                     if (entry.Name == ProjectFileName.Manifest)
                         await CopyManifest(entry, outputEntry, manifestOverrides);

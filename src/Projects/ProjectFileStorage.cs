@@ -151,8 +151,8 @@ namespace Com.Lego.Flipper.Windows.Projects
 
             try
             {
-                // FileMode.Create truncates an existing file. Write errors are logged and not
-                // thrown.
+                // FileMode.Create truncates an existing file. Write errors are logged and thrown
+                // on, so the caller does not take a partly written project as saved.
                 using (var f = File.Open(FilePath(projectFile), FileMode.Create))
                 {
                     content.CopyTo(f);
@@ -161,6 +161,7 @@ namespace Com.Lego.Flipper.Windows.Projects
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error saving project to disk: " + FilePath(projectFile));
+                throw;
             }
         }
 
@@ -169,7 +170,7 @@ namespace Com.Lego.Flipper.Windows.Projects
             var fa = Path.GetFullPath(FilePath(a));
             var fb = Path.GetFullPath(FilePath(b));
             // Compares full paths without regard to case.
-            return string.Equals(fa, fb, StringComparison.CurrentCultureIgnoreCase);
+            return string.Equals(fa, fb, StringComparison.OrdinalIgnoreCase);
         }
 
         public bool Exists(IProjectFile file)
