@@ -21,10 +21,12 @@ namespace Com.Lego.Flipper.Windows.Tests
             private readonly SlimQueue<byte[]> _incoming = new SlimQueue<byte[]>();
             public bool Accepts = true;
             public int ConnectMs;
+            public bool Connecting;
             public List<byte[]> Sent = new List<byte[]>();
             public bool IsDisconnected { get; private set; }
             public async Task<bool> ConnectAsync()
             {
+                Connecting = true;
                 await Task.Delay(ConnectMs);
                 return Accepts;
             }
@@ -168,7 +170,7 @@ namespace Com.Lego.Flipper.Windows.Tests
             var bt = new TestScanner("bluetooth-classic", "b1");
             var (app, factory) = App(false, usb, bt);
             using var _ = app;
-            factory.Hubs["u1"] = new TestHub { ConnectMs = 3000 };
+            var slow = factory.Hubs["u1"] = new TestHub { ConnectMs = 3000 };
             var rpc = await app.ConnectAsync();
             string[] Ids(JObject n) => n["params"][0].Select(d => (string)d["id"]).ToArray();
 
@@ -185,10 +187,13 @@ namespace Com.Lego.Flipper.Windows.Tests
             Assert.Equal(btPolls, bt.Polls);
 
             var connect = rpc.ResultAsync("/hub/connect", new { id = "u1", name = "hub u1", type = "flipper", connection = "usb" });
-            await Task.Delay(200);
+            while (!slow.Connecting)
+                await Task.Delay(10);
+            await Task.Delay(100);
             var usbPolls = usb.Polls;
             await connect;
             Assert.Equal(usbPolls, usb.Polls);
+            await Task.Delay(200);
             rpc.Forget();
             await Task.Delay(2500);
             Assert.False(rpc.HasReceived("/hub/availabledevices"));
