@@ -65,6 +65,7 @@ namespace Com.Lego.Flipper.Windows.Tests
             Assert.Equal("{}", File.ReadAllText(InContent("lesson", "a.json")));
             Assert.Equal("uploaded", File.ReadAllText(InContent("lesson", "b.txt")));
             Assert.False(Directory.Exists(InContent("tmp", "t1")));
+            Assert.False(File.Exists(InContent("lesson", "m.txt")));
 
             await rpc.ResultAsync("/content/writetmpresource", new { tmpId = "t2", localPath = "d.txt", resource = "d" });
             await rpc.ResultAsync("/content/cleantemp", new { tmpId = "t2" });

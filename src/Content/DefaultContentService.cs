@@ -75,12 +75,15 @@ class DefaultContentService : IContentService
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(dest));
-            using (var sw = new BufferedStream(File.Open(dest, FileMode.Create)))
             using (var response = await _httpClient.GetAsync(remoteUrl, cancellationTokenSource.Token))
             {
-                // An error answer fails the download, so its body never becomes the resource.
+                // An error answer fails the download before the file is written, so neither its
+                // body nor an empty file becomes the resource.
                 response.EnsureSuccessStatusCode();
-                await response.Content.CopyToAsync(sw);
+                using (var sw = new BufferedStream(File.Open(dest, FileMode.Create)))
+                {
+                    await response.Content.CopyToAsync(sw);
+                }
             }
         }
         finally
