@@ -34,9 +34,9 @@ namespace Com.Lego.Flipper.Windows.ClientRpcHandlers
             Delegates = new Dictionary<string, ClientRpcRequestDelegate>
             {
                 { "/ping", Ping },
-                { "/configuration/request", ConfigurationRequest },
-                { "/appupdate/checkifavailable", CheckIfAvailable },
-                { "/settings/save", SaveSettings },
+                { ClientRpcApiAction.ConfigurationRequest, ConfigurationRequest },
+                { ClientRpcApiAction.AppUpdateCheckIfAvailable, CheckIfAvailable },
+                { ClientRpcApiAction.SettingsSave, SaveSettings },
             };
         }
 
@@ -45,7 +45,7 @@ namespace Com.Lego.Flipper.Windows.ClientRpcHandlers
             var cfg = await _configurationService.GetGeneralConfiguration(false);
             var cfgobj = JObject.Parse(_jsonHelper.Serialize(cfg, true, true));
 
-            await connection.SendNotificationAsync("/configuration/changed", cfgobj);
+            await connection.SendNotificationAsync(ClientRpcApiNotification.ConfigurationChanged, cfgobj);
         }
 
         private async Task ConfigurationRequest(IClientRpcConnection connection, IJsonRpcPacket req)
@@ -74,7 +74,7 @@ namespace Com.Lego.Flipper.Windows.ClientRpcHandlers
         private async Task FlushContent(IClientRpcConnection connection)
         {
             await Task.Run(() => _prepackedContent.CopyPrepackedContent(true, true));
-            await connection.SendNotificationAsync("/content/contentrestored");
+            await connection.SendNotificationAsync(ClientRpcApiNotification.ContentRestored);
         }
 
         private async Task SaveSettings(IClientRpcConnection connection, IJsonRpcPacket req)

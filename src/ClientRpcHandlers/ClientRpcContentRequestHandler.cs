@@ -30,16 +30,16 @@ namespace Com.Lego.Flipper.Windows.ClientRpcHandlers
 
             Delegates = new Dictionary<string, ClientRpcRequestDelegate>
             {
-                { "/content/cancelsdownloadresources", CancelDownloadResource },
-                { "/content/cleantemp", CleanTmp },
-                { "/content/confirmdownloadresource", ConfirmDownloadResource },
-                { "/content/deleteresource", DeleteResource },
-                { "/content/downloadresource", DownloadResource },
-                { "/content/openlink", OpenExternalLink },
-                { "/content/writeresource", WriteResource },
-                { "/content/writetmpresource", WriteTmpResource },
-                { "/content/deletecontent", DeleteContent },
-                { "/content/restorecontent", RestoreContent },
+                { ClientRpcApiAction.ContentCancelDownloadResources, CancelDownloadResource },
+                { ClientRpcApiAction.ContentCleanTemp, CleanTmp },
+                { ClientRpcApiAction.ContentConfirmDownloadResource, ConfirmDownloadResource },
+                { ClientRpcApiAction.ContentDeleteResource, DeleteResource },
+                { ClientRpcApiAction.ContentDownloadResource, DownloadResource },
+                { ClientRpcApiAction.ContentOpenExternalLink, OpenExternalLink },
+                { ClientRpcApiAction.ContentWriteResource, WriteResource },
+                { ClientRpcApiAction.ContentWriteTmpResource, WriteTmpResource },
+                { ClientRpcApiAction.ContentDeleteContent, DeleteContent },
+                { ClientRpcApiAction.ContentRestoreContent, RestoreContent },
             };
         }
 
@@ -102,14 +102,14 @@ namespace Com.Lego.Flipper.Windows.ClientRpcHandlers
         private async Task RestoreContent(IClientRpcConnection connection, IJsonRpcPacket req)
         {
             await _contentService.RestoreContent();
-            await connection.SendNotificationAsync("/content/contentrestored");
+            await connection.SendNotificationAsync(ClientRpcApiNotification.ContentRestored);
             await connection.SendResponseAsync(req, new JValue("Content restored"));
         }
 
         private async Task DeleteContent(IClientRpcConnection connection, IJsonRpcPacket req)
         {
             await _contentService.DeleteContent();
-            await connection.SendNotificationAsync("/content/contentdeleted");
+            await connection.SendNotificationAsync(ClientRpcApiNotification.ContentDeleted);
             await connection.SendResponseAsync(req, new JValue("Content deleted"));
         }
     }

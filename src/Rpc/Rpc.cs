@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using Com.Lego.Flipper.Windows.ClientRpc;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -522,7 +523,7 @@ namespace Com.Lego.Flipper.Windows.Rpc
         {
             var info = FormatPacket(packet);
             // Device-list traffic is left out of the transmit log.
-            if (info != null && packet.Method != "/hub/availabledevices")
+            if (info != null && packet.Method != ClientRpcApiNotification.HubAvailableDevices)
                 _logger.LogDebug("Tx RPC: " + info);
         }
     }
@@ -583,7 +584,7 @@ namespace Com.Lego.Flipper.Windows.Rpc
         public void InspectRx(IJsonRpcPacket packet)
         {
             // Hub send traffic is left out of the receive log.
-            if (packet.Method != "/hub/send")
+            if (packet.Method != ClientRpcApiAction.HubSend)
                 _logger.LogDebug("Rx RPC: " + FormatPacket(packet));
         }
 
@@ -591,9 +592,9 @@ namespace Com.Lego.Flipper.Windows.Rpc
         {
             var info = FormatPacket(packet);
             if (info != null
-                && packet.Method != "/hub/availabledevices"
-                && packet.Method != "/hub/send"
-                && packet.Method != "/hub/didReceiveMessage")
+                && packet.Method != ClientRpcApiNotification.HubAvailableDevices
+                && packet.Method != ClientRpcApiAction.HubSend
+                && packet.Method != ClientRpcApiNotification.HubDidReceiveMessage)
                 _logger.LogDebug("Tx RPC: " + info);
         }
     }

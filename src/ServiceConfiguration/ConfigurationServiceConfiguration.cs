@@ -113,7 +113,7 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
                         // The config goes through IJsonHelper and is then parsed back into a
                         // JObject, because BroadcastAsync takes a JSON token.
                         var payload = JObject.Parse(_jsonHelper.Serialize(config, true, true));
-                        await _clientRpcConnectionManager.BroadcastAsync("/configuration/changed", payload);
+                        await _clientRpcConnectionManager.BroadcastAsync(ClientRpcApiNotification.ConfigurationChanged, payload);
                     });
                 }
             }

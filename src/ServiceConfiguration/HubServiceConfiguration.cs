@@ -98,7 +98,7 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
 
             public Task OnDeviceConnectedAsync(HubDeviceInfo deviceInfo)
             {
-                return _connectionManager.BroadcastAsync("/hub/connected", JObject.FromObject(deviceInfo));
+                return _connectionManager.BroadcastAsync(ClientRpcApiNotification.HubConnected, JObject.FromObject(deviceInfo));
             }
 
             /// <summary>
@@ -112,7 +112,7 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
             public Task OnDeviceDisconnectedAsync(HubDeviceInfo deviceInfo)
             {
                 // Only the hub id is sent on disconnect, not the full device info.
-                return _connectionManager.BroadcastAsync("/hub/disconnected", new JValue(deviceInfo.id));
+                return _connectionManager.BroadcastAsync(ClientRpcApiNotification.HubDisconnected, new JValue(deviceInfo.id));
             }
 
             /// <summary>
@@ -128,14 +128,14 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
                     encoding = "base64"
                 };
                 
-                return _connectionManager.BroadcastAsync("/hub/didReceiveMessage", JObject.FromObject(wrapper));
+                return _connectionManager.BroadcastAsync(ClientRpcApiNotification.HubDidReceiveMessage, JObject.FromObject(wrapper));
             }
 
             public Task OnDevicesDiscoveredAsync(IEnumerable<HubDeviceInfo> devices)
             {
                 // Sends the full discovered list each time as one array. An empty sequence sends
                 // [].
-                return _connectionManager.BroadcastAsync("/hub/availabledevices",
+                return _connectionManager.BroadcastAsync(ClientRpcApiNotification.HubAvailableDevices,
                     new JArray(devices.Select(d => JObject.FromObject(d))));
             }
         }

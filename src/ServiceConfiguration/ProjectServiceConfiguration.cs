@@ -54,7 +54,7 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
             /// </summary>
             public void OpenProjects(List<string> ids)
             {
-                _connectionManager.BroadcastAsync("/projects/opennotification", new JArray(ids));
+                _connectionManager.BroadcastAsync(ClientRpcApiNotification.ProjectsRequestOpen, new JArray(ids));
             }
         }
     }

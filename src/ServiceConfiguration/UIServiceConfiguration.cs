@@ -101,7 +101,7 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
             /// </summary>
             private void SendClickToWeb(string name)
             {
-                _connectionManager.BroadcastAsync("/menu/itemClicked", new JValue(name));
+                _connectionManager.BroadcastAsync(ClientRpcApiNotification.MenuItemClicked, new JValue(name));
             }
 
             /// <summary>
@@ -120,23 +120,23 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
 
                 if (key == menuText.File.NewProject)
                 {
-                    SendClickToWeb("newProject");
+                    SendClickToWeb(ClientRpcMenuItem.NewProject);
                 }
                 else if (key == menuText.File.Open)
                 {
-                    SendClickToWeb("openProject");
+                    SendClickToWeb(ClientRpcMenuItem.OpenProject);
                 }
                 else if (key == menuText.File.MoveTo)
                 {
-                    SendClickToWeb("moveTo");
+                    SendClickToWeb(ClientRpcMenuItem.MoveTo);
                 }
                 else if (key == menuText.File.SaveAs)
                 {
-                    SendClickToWeb("saveAs");
+                    SendClickToWeb(ClientRpcMenuItem.SaveAs);
                 }
                 else if (key == menuText.Settings)
                 {
-                    SendClickToWeb("settings");
+                    SendClickToWeb(ClientRpcMenuItem.Settings);
                 }
                 else if (key == menuText.Debug.ToggleDevTools)
                 {
