@@ -79,10 +79,10 @@ namespace Com.Lego.Flipper.Windows.ClientRpcHandlers
 
         private async Task SaveSettings(IClientRpcConnection connection, IJsonRpcPacket req)
         {
-            bool useLiveContentWas = _settingsService.GetUserSetting("content.useLiveContentInAlpha", false);
+            bool useLiveContentWas = _settingsService.GetUserSetting(UserSettingsKey.UseLiveContentInAlpha, false);
             _settingsService.SetUserSettings(UnpackSettingsPayload(req.Payload));
 
-            if (_settingsService.GetUserSetting("content.useLiveContentInAlpha", false) != useLiveContentWas)
+            if (_settingsService.GetUserSetting(UserSettingsKey.UseLiveContentInAlpha, false) != useLiveContentWas)
             {
                 if (_settingsService.IsAlpha())
                 {

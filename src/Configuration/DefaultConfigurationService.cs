@@ -137,7 +137,7 @@ namespace Com.Lego.Flipper.Windows.Configuration
             // after a forced refresh.
             if (_endpointConfiguration == null)
             {
-                var lang = _settingsService.GetUserSetting("ui.language", "en-US");
+                var lang = _settingsService.GetUserSetting(UserSettingsKey.Language, "en-US");
                 _endpointConfiguration = await GetEndpointConfiguration(lang);
             }
 
@@ -159,7 +159,7 @@ namespace Com.Lego.Flipper.Windows.Configuration
         private string GetCdnUrl(string extraUrl = "")
         {
             var cdnUrl = _settingsService.IsProd() ||
-                         (_settingsService.GetUserSetting("content.useLiveContentInAlpha", false) &&
+                         (_settingsService.GetUserSetting(UserSettingsKey.UseLiveContentInAlpha, false) &&
                           _settingsService.IsAlpha())
                 ? _appCfg.Content.Url.Prod
                 : _appCfg.Content.Url.Qa;
@@ -189,7 +189,7 @@ namespace Com.Lego.Flipper.Windows.Configuration
                 _endpointConfiguration = null;
             }
 
-            var currentLang = _settingsService.GetUserSetting<string>("ui.language", "en-US");
+            var currentLang = _settingsService.GetUserSetting<string>(UserSettingsKey.Language, "en-US");
             var configuration = await GetEndpointConfiguration();
 
             var flipperConfig = new GeneralConfiguration

@@ -40,7 +40,7 @@ namespace Com.Lego.Flipper.Windows.Configuration
             _settingsValues = new ConcurrentDictionary<string, object?>(_settingSerializer.Load());
             // Normalises the stored language to one of AvailableLanguages and saves it, so
             // construction always writes the settings file.
-            SetUserSetting("ui.language", GetCurrentLanguage());
+            SetUserSetting(UserSettingsKey.Language, GetCurrentLanguage());
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace Com.Lego.Flipper.Windows.Configuration
         /// </summary>
         private string GetCurrentLanguage()
         {
-            var lang = GetUserSetting("ui.language", _opts.FallbackLanguage);
+            var lang = GetUserSetting(UserSettingsKey.Language, _opts.FallbackLanguage);
             if (!_opts.AvailableLanguages.Contains(lang))
             {
                 return _opts.FallbackLanguage;
@@ -175,7 +175,7 @@ namespace Com.Lego.Flipper.Windows.Configuration
             var channel = GetUpdateChannelFromVersion(fullVersionString);
             if (channel != "latest")
             {
-                channel = GetUserSetting("electron.updater.channel", channel);
+                channel = GetUserSetting(UserSettingsKey.UpdateChannel, channel);
             }
 
             _logger.LogInformation("Updater channel: " + channel);

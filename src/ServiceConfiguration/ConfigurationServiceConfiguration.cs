@@ -95,12 +95,12 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
 
                 // Caches the startup language so that the first SettingsChanged call can tell
                 // whether it really changed. "en-US" is used when the setting is absent.
-                _currentLanguage = settingsService.GetUserSetting("ui.language", "en-US");
+                _currentLanguage = settingsService.GetUserSetting(UserSettingsKey.Language, "en-US");
             }
 
             public void SettingsChanged()
             {
-                var language = _settingsService.GetUserSetting("ui.language", "en-US");
+                var language = _settingsService.GetUserSetting(UserSettingsKey.Language, "en-US");
                 if (language != _currentLanguage)
                 {
                     _currentLanguage = language;

@@ -73,8 +73,8 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
 
             public void SettingsChanged()
             {
-                var language = _settingsService.GetUserSetting("ui.language", "en-US");
-                var debug = _settingsService.GetUserSetting("ui.debug", false);
+                var language = _settingsService.GetUserSetting(UserSettingsKey.Language, "en-US");
+                var debug = _settingsService.GetUserSetting(UserSettingsKey.DebugMode, false);
                 // The text service's language is set before the translations are refreshed, so the
                 // menu picks up text for the new language.
                 _textService.SetLanguage(language);
