@@ -32,8 +32,8 @@ namespace Com.Lego.Flipper.Windows.Hub
       switch (deviceInfo.type)
       {
         // Hub types other than these two get a null packetizer.
-        case "flipper": return new FlipperHubStreamPacketizer();
-        case "ev3": return new Ev3HubStreamPacketizer();
+        case HubType.Flipper: return new FlipperHubStreamPacketizer();
+        case HubType.EV3: return new Ev3HubStreamPacketizer();
         default: return null;
       }
     }
@@ -42,11 +42,11 @@ namespace Com.Lego.Flipper.Windows.Hub
     {
       switch (deviceInfo.connection)
       {
-        case "usb": return new HubUsbConnection (_loggerFactory, deviceInfo, packetizer);
-        case "bluetooth-classic": return new HubBluetoothConnection (_loggerFactory, deviceInfo, packetizer, 
+        case HubConnectionType.USB: return new HubUsbConnection (_loggerFactory, deviceInfo, packetizer);
+        case HubConnectionType.BTC: return new HubBluetoothConnection (_loggerFactory, deviceInfo, packetizer, 
         _opts.BtConnectionRetry, _opts.BtUsePinPairing);
         // HID connections take no packetizer.
-        case "usb-hid": return new HubHidConnection(_loggerFactory, deviceInfo);
+        case HubConnectionType.HID: return new HubHidConnection(_loggerFactory, deviceInfo);
         // Connection kinds other than these three give null.
         default: return null;
       }

@@ -129,12 +129,12 @@ namespace Com.Lego.Flipper.Windows.Hub
 
             if ((busses & HubBusType.BTC) != 0)
             {
-                scanners.AddRange(_scanners.Where(s => s.ConnectionType == "bluetooth-classic"));
+                scanners.AddRange(_scanners.Where(s => s.ConnectionType == HubConnectionType.BTC));
             }
 
             if ((busses & HubBusType.USB) != 0)
             {
-                scanners.AddRange(_scanners.Where(s => s.ConnectionType == "usb" || s.ConnectionType == "usb-hid"));
+                scanners.AddRange(_scanners.Where(s => s.ConnectionType == HubConnectionType.USB || s.ConnectionType == HubConnectionType.HID));
             }
 
             return scanners;

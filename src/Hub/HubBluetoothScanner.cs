@@ -36,7 +36,7 @@ namespace Com.Lego.Flipper.Windows.Hub
       _watcher = CreateWatcher ();
     }
 
-    public string ConnectionType => "bluetooth-classic";
+    public string ConnectionType => HubConnectionType.BTC;
 
     private class BtDeviceInfo
     {

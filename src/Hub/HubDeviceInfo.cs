@@ -8,8 +8,8 @@ namespace Com.Lego.Flipper.Windows.Hub
     {
         public string id { get; set; }
         public string name { get; set; }
-        public string type { get; set; } = "flipper";
-        public string connection { get; set; } = "usb";
+        public string type { get; set; } = HubType.Flipper;
+        public string connection { get; set; } = HubConnectionType.USB;
         public int rssi { get; set; }
         public bool available { get; set; }
     }

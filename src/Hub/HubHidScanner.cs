@@ -15,11 +15,11 @@ namespace Com.Lego.Flipper.Windows.Hub
             _logger = loggerFactory.CreateLogger<HubUsbScanner>();
         }
 
-        public string ConnectionType => "usb-hid";
+        public string ConnectionType => HubConnectionType.HID;
 
         public IEnumerable<HubDeviceInfo> GetDevices()
         {
-            return Util.UsbDeviceInfo.GetUsbDevices("{745a17a0-74d3-11d0-b6fe-00a0c90f57da}")
+            return Util.UsbDeviceInfo.GetUsbDevices(Util.UsbDeviceInfo.HidClassGuid)
                 .Where(c => c.VID == "f055" || c.VID == "0694")
                 .Select(c => new {c, id = GetId(c.PnpDeviceID)})
                 .Select(a => new HubDeviceInfo
@@ -28,7 +28,7 @@ namespace Com.Lego.Flipper.Windows.Hub
                     name = a.id,
                     connection = ConnectionType,
                     available = true,
-                    type = "ev3",
+                    type = HubType.EV3,
                     rssi = 100
                 });
         }

@@ -19,11 +19,11 @@ namespace Com.Lego.Flipper.Windows.Hub
             _logger = loggerFactory.CreateLogger<HubUsbScanner>();
         }
 
-        public string ConnectionType => "usb";
+        public string ConnectionType => HubConnectionType.USB;
 
         public IEnumerable<HubDeviceInfo> GetDevices()
         {
-            return UsbDeviceInfo.GetUsbDevices("{4d36e978-e325-11ce-bfc1-08002be10318}")
+            return UsbDeviceInfo.GetUsbDevices(UsbDeviceInfo.SerialPortClassGuid)
                 .Where(c => c.VID == "f055" || c.VID == "0694")
                 .Select(c => new {c, id = GetId(c.PnpDeviceID)})
                 .Select(a => new HubDeviceInfo

@@ -41,7 +41,7 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
                     return Options.Create(new HubBluetoothScanner.Options()
                     {
                         DeviceFilter = GetHubFilter(isEv3),
-                        HubType = isEv3 ? "ev3" : "flipper",
+                        HubType = isEv3 ? HubType.EV3 : HubType.Flipper,
                     });
                 })
                 .AddSingleton<IHubConnectionService, DefaultHubConnectionService>()
