@@ -442,8 +442,8 @@ namespace Com.Lego.Flipper.Windows
                 var server = host.ServerFeatures.Get<IServerAddressesFeature>();
                 // The first bound address is used; with a single Listen in production there is
                 // only one.
-                int? httpPort = new Uri(server.Addresses.FirstOrDefault()).Port; 
-                fallbackUrl = new UriBuilder(fallbackUrl) {Port = httpPort.Value}.Uri;
+                var httpPort = new Uri(server.Addresses.FirstOrDefault()).Port;
+                fallbackUrl = new UriBuilder(fallbackUrl) {Port = httpPort}.Uri;
             }
 
             // When host is ready, configure window and show globally
@@ -511,7 +511,7 @@ namespace Com.Lego.Flipper.Windows
                 }
                 catch (Exception ex)
                 {
-                    host.Services.GetService<ILogger<Program>>().LogError(ex, "Failed to initialize", new object[0]);
+                    host.Services.GetService<ILogger<Program>>().LogError(ex, "Failed to initialize");
                     // Without the real page the window would stay on the splash page: the error is
                     // shown, as for a failed start, and the program ends.
                     mainWindow.Dispatcher.Invoke(() =>

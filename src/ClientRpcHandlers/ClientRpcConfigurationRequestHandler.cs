@@ -68,7 +68,7 @@ namespace Com.Lego.Flipper.Windows.ClientRpcHandlers
         {
             var array = payload as JArray;
             var json = array[0].SelectToken("$.settings") as JObject;
-            return json.Properties().ToDictionary(p => p.Name, p => ((JToken)(p.Value as JObject)).Value<object>("value"));
+            return json.Properties().ToDictionary(p => p.Name, p => (p.Value as JObject).Value<object>("value"));
         }
 
         private async Task FlushContent(IClientRpcConnection connection)

@@ -97,8 +97,7 @@ namespace Com.Lego.Flipper.Windows.ClientRpcHandlers
             else
             {
                 var cnt = await this._hubConnectionService.SendMessageToHubAsync(w.hubId, data);
-                // The count is cast to long so that the JSON value is a plain integer.
-                await connection.SendResponseAsync(req, new JValue((long) cnt));
+                await connection.SendResponseAsync(req, new JValue(cnt));
             }
         }
 

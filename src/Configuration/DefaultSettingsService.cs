@@ -48,7 +48,7 @@ namespace Com.Lego.Flipper.Windows.Configuration
         /// </summary>
         private void Save()
         {
-            _settingSerializer.Save(_settingsValues.ToDictionary(s => s.Key, s => (object)s.Value));
+            _settingSerializer.Save(_settingsValues.ToDictionary(s => s.Key, s => s.Value));
             NotifyObservers();
         }
         

@@ -53,7 +53,7 @@ namespace Com.Lego.Flipper.Windows.Hub
     {
       // Once a second, drops connections that report disconnected, notifies observers, then pauses
       // scanning only if a connection remains or one is being made. The loop has no exit condition.
-      var thx = Task.Run ( async () => {
+      Task.Run ( async () => {
         while (true)
         {
           var disconnected = _activeConnections.Values.Where (c => c.IsDisconnected).ToList ();

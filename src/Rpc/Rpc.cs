@@ -114,7 +114,7 @@ namespace Com.Lego.Flipper.Windows.Rpc
             {
                 // int.Parse throws on a non-numeric major part, such as an empty version string,
                 // and the exception leaves Deserialize.
-                bool isOlderVersion = int.Parse((req.Version.Split(".")).First()) != SupportedRpcVersion;
+                bool isOlderVersion = int.Parse(req.Version.Split(".").First()) != SupportedRpcVersion;
                 if (isOlderVersion)
                     _logger.LogWarning($"Web is using RPC v{req.Version} - I support {SupportedRpcVersion}");
                 _didCheckRpcVersion = true;
@@ -206,7 +206,7 @@ namespace Com.Lego.Flipper.Windows.Rpc
             public string Method => method;
 
             /// Same as `params`, allows `result` to be null
-            public JToken Payload => (@params ?? result);
+            public JToken Payload => @params ?? result;
 
             public IJsonRpcError Error => error;
 

@@ -11,8 +11,7 @@ namespace Com.Lego.Flipper.Windows.Util
             // Slashes become dots to match manifest names, e.g. "a/b.json" becomes
             // "Com.Lego.Flipper.Windows.a.b.json".
             var entryName = "Com.Lego.Flipper.Windows." + path.Replace("/", ".");
-            var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(entryName);
-            return stream;
+            return Assembly.GetExecutingAssembly().GetManifestResourceStream(entryName);
         }
 
         public T GetFromJson<T>(string path)

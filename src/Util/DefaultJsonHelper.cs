@@ -11,7 +11,7 @@ namespace Com.Lego.Flipper.Windows.Util
             var settings = new JsonSerializerSettings
             {
                 ContractResolver = !useCamelCase
-                    ? (IContractResolver)new DefaultContractResolver()
+                    ? new DefaultContractResolver()
                     : new CamelCasePropertyNamesContractResolver(),
                 NullValueHandling = NullValueHandling.Ignore
             };

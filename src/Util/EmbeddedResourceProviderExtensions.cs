@@ -9,8 +9,7 @@ namespace Com.Lego.Flipper.Windows.Util
             // Disposing the reader also disposes the resource stream.
             using (var sr = new StreamReader(self.Get(path)))
             {
-                var str = sr.ReadToEnd();
-                return str;
+                return sr.ReadToEnd();
             }
         }
     }
