@@ -266,14 +266,14 @@ namespace Com.Lego.Flipper.Windows
                 // only after Accept.
                 var defer = b.GetDeferral();
 
-                var tsc = new TaskCompletionSource<string>();
+                var tcs = new TaskCompletionSource<string>();
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    tsc.SetResult("1234");
+                    tcs.SetResult("1234");
                 }));
-                var ntVal = await tsc.Task;
+                var pin = await tcs.Task;
 
-                b.Accept(ntVal);
+                b.Accept(pin);
                 defer.Complete();
             };
             customPairing.PairingRequested += pairingRequestedHandler;

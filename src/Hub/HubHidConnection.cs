@@ -50,7 +50,7 @@ namespace Com.Lego.Flipper.Windows.Hub
           _device.TryOpen(out _stream);
           _stream.ReadTimeout = -1; // infinite
           var receiver = reportDescriptor.CreateHidDeviceInputReceiver();
-          receiver.Received += DataRecieved;
+          receiver.Received += DataReceived;
           receiver.Start(_stream);
           
           // Any change in the local device list, for any device, ends this connection.
@@ -101,7 +101,7 @@ namespace Com.Lego.Flipper.Windows.Hub
         // A zero report id byte goes before the payload, e.g. 3 payload bytes make a 4-byte write.
         // The returned count excludes it.
         var buf = new byte[] {0}.Concat(data.Skip(offset).Take(len)).ToArray();
-        // The same lock guards reads in DataRecieved, so writes and reads never overlap.
+        // The same lock guards reads in DataReceived, so writes and reads never overlap.
         lock (_lock)
         {
           _stream.Write(buf);
@@ -121,7 +121,7 @@ namespace Com.Lego.Flipper.Windows.Hub
     
     public Task<byte[]> RecvAsync(TimeSpan timeout) => _recvQueue.DequeueAsync(timeout);
 
-    private void DataRecieved(object sender, EventArgs e)
+    private void DataReceived(object sender, EventArgs e)
     {
       var receiver = (HidDeviceInputReceiver) sender;
       try

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
-using ConfigurationJson = Com.Lego.Flipper.Windows.Configuration.Types.AppConfiguration;
+using Com.Lego.Flipper.Windows.Configuration.Types;
 
 namespace Com.Lego.Flipper.Windows.Projects
 {
@@ -39,7 +39,7 @@ namespace Com.Lego.Flipper.Windows.Projects
     {
         private readonly List<string> _supportedExtensions;
 
-        public DefaultProjectFileFilter(ConfigurationJson cfg)
+        public DefaultProjectFileFilter(AppConfiguration cfg)
         {
             // Extensions are stored with a leading dot to match Path.GetExtension
             _supportedExtensions = cfg.FileAssociations

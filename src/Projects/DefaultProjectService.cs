@@ -22,7 +22,7 @@ namespace Com.Lego.Flipper.Windows.Projects
         private readonly IProjectEventHandler _projectEventHandler;
         private readonly IJsonHelper _jsonHelper;
         private readonly IProjectStorage _projectStorage;
-        private readonly IProjectFileLoader _projectSerializer;
+        private readonly IProjectFileLoader _projectFileLoader;
 
         public List<string> InitialProjects { get; private set; }
 
@@ -48,14 +48,14 @@ namespace Com.Lego.Flipper.Windows.Projects
 
         public DefaultProjectService(
             ILogger<DefaultProjectService> logger,
-            IProjectFileLoader projectSerializer,
+            IProjectFileLoader projectFileLoader,
             IProjectStorage projectStorage,
             IProjectEventHandler projectEventHandler,
             IJsonHelper jsonHelper
         )
         {
             _logger = logger;
-            _projectSerializer = projectSerializer;
+            _projectFileLoader = projectFileLoader;
             _projectStorage = projectStorage;
             _projectEventHandler = projectEventHandler;
             _jsonHelper = jsonHelper;
@@ -110,7 +110,7 @@ namespace Com.Lego.Flipper.Windows.Projects
             {
                 using (var s = _projectStorage.Load(file))
                 {
-                    return await _projectSerializer.LoadMetaDataAsync(s);
+                    return await _projectFileLoader.LoadMetaDataAsync(s);
                 }
             }
             catch (Exception ex)
@@ -198,7 +198,7 @@ namespace Com.Lego.Flipper.Windows.Projects
             {
                 using (var s = _projectStorage.Load(proj.File))
                 {
-                    return await _projectSerializer.CopyProgramToAsync(s, stream);
+                    return await _projectFileLoader.CopyProgramToAsync(s, stream);
                 }
             }
             else
@@ -218,7 +218,7 @@ namespace Com.Lego.Flipper.Windows.Projects
                 using (var s = _projectStorage.Load(proj.File))
                 {
                     var manifestOverride = CreateManifestOverride(proj.File);
-                    await _projectSerializer.CopyProjectToAsync(s, stream, manifestOverride);
+                    await _projectFileLoader.CopyProjectToAsync(s, stream, manifestOverride);
                     return true;
                 }
             }

@@ -89,7 +89,7 @@ namespace Com.Lego.Flipper.Windows.Projects
             // First match is used
             string[] programs = { ProjectFileName.Scratch, ProjectFileName.Python };
 
-            async Task<bool> CopyIfScratchEntry(ZipArchiveEntry entry)
+            async Task<bool> CopyIfProgramEntry(ZipArchiveEntry entry)
             {
                 if (programs.Contains(entry.FullName.ToLower()))
                 {
@@ -105,7 +105,7 @@ namespace Com.Lego.Flipper.Windows.Projects
 
             // Returns false when the archive holds no program entry, and dest is then left
             // untouched.
-            return await ForEachEntryAsync(projstream, CopyIfScratchEntry);
+            return await ForEachEntryAsync(projstream, CopyIfProgramEntry);
         }
 
         async Task CopyEntry(ZipArchiveEntry src, ZipArchiveEntry dest)

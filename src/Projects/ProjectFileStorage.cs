@@ -86,17 +86,17 @@ namespace Com.Lego.Flipper.Windows.Projects
 
         public Stream Load(IProjectFile projectFile)
         {
-            var fileId = projectFile as MyProjectFile;
+            var file = projectFile as MyProjectFile;
             try
             {
-                if (File.Exists(fileId.FilePath))
+                if (File.Exists(file.FilePath))
                 {
-                    return File.OpenRead(fileId.FilePath);
+                    return File.OpenRead(file.FilePath);
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error loading project from disk: " + fileId.FilePath);
+                _logger.LogError(ex, "Error loading project from disk: " + file.FilePath);
             }
 
             // Returns null when the file is missing or cannot be opened. Callers that wrap this in

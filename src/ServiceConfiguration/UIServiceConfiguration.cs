@@ -59,14 +59,14 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
         private class UISettingsObserver : ISettingsObserver
         {
             private readonly ISettingsService _settingsService;
-            private readonly IUIService _uIService;
+            private readonly IUIService _uiService;
             private readonly ITextService _textService;
             private readonly IMainWindow _mainWindow;
             
-            public UISettingsObserver(ISettingsService settingsService, IUIService uIService, ITextService textService, IMainWindow mainWindow)
+            public UISettingsObserver(ISettingsService settingsService, IUIService uiService, ITextService textService, IMainWindow mainWindow)
             {
                 _settingsService = settingsService;
-                _uIService = uIService;
+                _uiService = uiService;
                 _textService = textService;
                 _mainWindow = mainWindow;
             }
@@ -78,8 +78,8 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
                 // The text service's language is set before the translations are refreshed, so the
                 // menu picks up text for the new language.
                 _textService.SetLanguage(language);
-                _uIService.MenuUpdateTranslations();
-                _uIService.MenuSetDebugEnabled(debug);
+                _uiService.MenuUpdateTranslations();
+                _uiService.MenuSetDebugEnabled(debug);
             }
         }
 

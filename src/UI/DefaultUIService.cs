@@ -98,7 +98,7 @@ namespace Com.Lego.Flipper.Windows.UI
 		public Task<string> ShowSaveAsDialogAsync(string path)
 		{
 			var key = this._textService.GetKeys<IAppTextMenu.IFile>().SaveAs;
-			var tsc = new TaskCompletionSource<string>();
+			var tcs = new TaskCompletionSource<string>();
 
 			System.Windows.Application.Current.Dispatcher.Invoke(() =>
 			{
@@ -113,16 +113,16 @@ namespace Com.Lego.Flipper.Windows.UI
 				};
 				var result = saveFileDialog.ShowDialog();
 
-				tsc.SetResult(result == DialogResult.OK || result == DialogResult.Yes ? saveFileDialog.FileName : null);
+				tcs.SetResult(result == DialogResult.OK || result == DialogResult.Yes ? saveFileDialog.FileName : null);
 			});
 
-			return tsc.Task;
+			return tcs.Task;
 		}
 
 		public Task<string[]> ShowOpenDialogAsync()
 		{
 			var key = this._textService.GetKeys<IAppTextMenu.IFile>().Open;
-			var tsc = new TaskCompletionSource<string[]>();
+			var tcs = new TaskCompletionSource<string[]>();
 
 			System.Windows.Application.Current.Dispatcher.Invoke(() =>
 			{
@@ -135,16 +135,16 @@ namespace Com.Lego.Flipper.Windows.UI
 				};
 				var result = openFileDialog.ShowDialog();
 
-				tsc.SetResult(result == DialogResult.OK || result == DialogResult.Yes ? openFileDialog.FileNames : null);
+				tcs.SetResult(result == DialogResult.OK || result == DialogResult.Yes ? openFileDialog.FileNames : null);
 			});
 
-			return tsc.Task;
+			return tcs.Task;
 		}
 
 		public Task<string> ShowMoveToDialogAsync(string initialPath)
 		{
 			var key = this._textService.GetKeys<IAppTextMenu.IFile>().MoveTo;
-			var tsc = new TaskCompletionSource<string>();
+			var tcs = new TaskCompletionSource<string>();
 
 			System.Windows.Application.Current.Dispatcher.Invoke(() =>
 			{
@@ -157,10 +157,10 @@ namespace Com.Lego.Flipper.Windows.UI
 				};
 				var result = dialog.ShowDialog();
 
-				tsc.SetResult(result == DialogResult.OK || result == DialogResult.Yes ? dialog.SelectedPath : null);
+				tcs.SetResult(result == DialogResult.OK || result == DialogResult.Yes ? dialog.SelectedPath : null);
 			});
 
-			return tsc.Task;
+			return tcs.Task;
 		}
 
 		private string GetFilter()
