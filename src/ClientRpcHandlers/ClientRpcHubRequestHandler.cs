@@ -67,7 +67,7 @@ namespace Com.Lego.Flipper.Windows.ClientRpcHandlers
         {
             if (_opts.IsEv3)
             {
-                return System.Convert.FromBase64String(payload);
+                return Convert.FromBase64String(payload);
             }
 
             switch (encoding)
@@ -75,9 +75,9 @@ namespace Com.Lego.Flipper.Windows.ClientRpcHandlers
                 // "base64ToRaw" and "base64" decode the same way. So do "utf8" and "utf-8", so
                 // "hi" becomes the two bytes 0x68 0x69.
                 case "base64ToRaw":
-                case "base64": return System.Convert.FromBase64String(payload);
+                case "base64": return Convert.FromBase64String(payload);
                 case "utf8":
-                case "utf-8": return System.Text.Encoding.UTF8.GetBytes(payload);
+                case "utf-8": return Encoding.UTF8.GetBytes(payload);
                 default: return default;
             }
         }

@@ -14,7 +14,7 @@ namespace Com.Lego.Flipper.Windows.Configuration
     /// </summary>
     internal class DefaultConfigurationService : IConfigurationService
     {
-        private readonly Microsoft.Extensions.Logging.ILogger _logger;
+        private readonly ILogger _logger;
         private readonly ISettingsService _settingsService;
         private readonly IHttpHelper _httpHelper;
         private readonly IEndpointConfigurationSerializer _epSerializer;

@@ -24,7 +24,7 @@ namespace Com.Lego.Flipper.Windows.Configuration
         }
         
         
-        private readonly Microsoft.Extensions.Logging.ILogger _logger;
+        private readonly ILogger _logger;
         private readonly ISettingsSerializer _settingSerializer;
         private readonly Options _opts;
         

@@ -19,7 +19,7 @@ namespace Com.Lego.Flipper.Windows.Configuration
             public string LegacyPath { get; set; }
         }
 
-        private readonly Microsoft.Extensions.Logging.ILogger _logger;
+        private readonly ILogger _logger;
         private readonly IJsonHelper _jsonHelper;
         
         private readonly Options _opts;

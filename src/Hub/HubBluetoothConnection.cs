@@ -23,7 +23,7 @@ namespace Com.Lego.Flipper.Windows.Hub
         private readonly int _connectionRetry;
         private readonly bool _usePinPairing;
 
-        private global::Windows.Networking.Sockets.StreamSocket _stream;
+        private StreamSocket _stream;
 
         private DataWriter _dataWriter;
         private DataReader _dataReader;
@@ -82,7 +82,7 @@ namespace Com.Lego.Flipper.Windows.Hub
                 // which counts as a failed attempt.
                 var dev = await devTask;
 
-                global::Windows.Devices.Enumeration.DevicePairingKinds pairingKind = _usePinPairing ? DevicePairingKinds.ProvidePin : DevicePairingKinds.ConfirmOnly;
+                DevicePairingKinds pairingKind = _usePinPairing ? DevicePairingKinds.ProvidePin : DevicePairingKinds.ConfirmOnly;
 
                 var status = await Pair(dev, pairingKind);
 
@@ -103,13 +103,13 @@ namespace Com.Lego.Flipper.Windows.Hub
                     await _stream.ConnectAsync(firstService.ConnectionHostName, firstService.ConnectionServiceName);
 
                     _dataWriter = new DataWriter(_stream.OutputStream);
-                    _dataWriter.ByteOrder = global::Windows.Storage.Streams.ByteOrder.LittleEndian;
+                    _dataWriter.ByteOrder = ByteOrder.LittleEndian;
 
                     _dataReader = new DataReader(_stream.InputStream);
                     // Partial lets LoadAsync return as soon as some bytes arrive, rather than
                     // waiting for the full requested count.
-                    _dataReader.InputStreamOptions = global::Windows.Storage.Streams.InputStreamOptions.Partial;
-                    _dataReader.ByteOrder = global::Windows.Storage.Streams.ByteOrder.LittleEndian;
+                    _dataReader.InputStreamOptions = InputStreamOptions.Partial;
+                    _dataReader.ByteOrder = ByteOrder.LittleEndian;
 
                     return true;
                 }

@@ -28,11 +28,11 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
                 .AddSingleton<IClientRpcConnectionFactory, DefaultClientRpcConnectionFactory>()
                 .AddSingleton<IJsonRpcPacketFactory, SimpleJsonRpcPacketFactory>()
                 .AddSingleton<IFlipperJsonRpcPacketSerializer>(sp => new FlipperJsonRpcPacketSerializer(
-                    sp.GetService<Microsoft.Extensions.Logging.ILoggerFactory>().CreateLogger<FlipperJsonRpcPacketSerializer>(),
+                    sp.GetService<ILoggerFactory>().CreateLogger<FlipperJsonRpcPacketSerializer>(),
                     sp.GetService<IJsonRpcPacketFactory>(),
                     new JsonRpc20PacketSerializer()))
                 .AddSingleton<IJsonRpcMicroPacketSerializer, JsonRpcMicroPacketSerializer>()
-                .AddSingleton<IOptions<ClientRpcHubRequestHandler.Options>>(sp => Microsoft.Extensions.Options.Options.Create(new ClientRpcHubRequestHandler.Options
+                .AddSingleton<IOptions<ClientRpcHubRequestHandler.Options>>(sp => Options.Create(new ClientRpcHubRequestHandler.Options
                 {
                     IsEv3 = isEv3
                 }))
@@ -40,7 +40,7 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
                 .AddSingleton<IClientRpcConnectionManager, DefaultClientRpcConnectionManager>()
                 .AddSingleton<IClientRpcRequestHandler, DefaultClientRpcRequestHandler>();
 
-            var iface = typeof(ClientRpc.IClientRpcSubsystemRequestHandler);
+            var iface = typeof(IClientRpcSubsystemRequestHandler);
             iface.Assembly.GetTypes()
                 .Where(t => t.IsClass && iface.IsAssignableFrom(t))
                 .ToList()
@@ -52,7 +52,7 @@ namespace Com.Lego.Flipper.Windows.ServiceConfiguration
         public static IApplicationBuilder UseClientRpcApi(this IApplicationBuilder app)
         {
             var services = app.ApplicationServices;
-            var factory = services.GetService<Com.Lego.Flipper.Windows.ClientRpc.IClientRpcConnectionFactory>();
+            var factory = services.GetService<IClientRpcConnectionFactory>();
             var connectionMgr = services.GetService<IClientRpcConnectionManager>();
             var hubservice = services.GetService<IHubConnectionService>();
 
