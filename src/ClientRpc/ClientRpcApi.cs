@@ -17,7 +17,7 @@ namespace Com.Lego.Flipper.Windows.ClientRpc
         public const string HubConnect = "/hub/connect";
         public const string HubDisconnect = "/hub/disconnect";
         /// <summary>
-        /// No handler shown here is registered for this action.
+        /// No handler is registered for this action.
         /// </summary>
         public const string HubFirmwareUpdating = "/hub/updatingFirmware";
 

@@ -9,7 +9,7 @@ namespace Com.Lego.Flipper.Windows.I18n
         IMenu Menu { get; }
 
         /// <summary>
-        /// Nested interfaces are allowed here because the project targets C# 8 on .NET Core 3.1.
+        /// Interfaces nested in an interface need C# 8 or later.
         /// </summary>
         public interface IMenu
         {

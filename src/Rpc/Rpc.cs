@@ -36,7 +36,7 @@ namespace Com.Lego.Flipper.Windows.Rpc
         /// </summary>
         class Deflipperifyer : IJsonRpcPacket
         {
-            // Wither the actual JSON object, or null if not available
+            // Either the actual JSON object, or null if not available
             private readonly FlipperRequestParams _flipperRequestParams;
 
             /// <summary>
